@@ -1,0 +1,7 @@
+using UsageDock.Core.Models;
+
+namespace UsageDock.Core.Services;
+
+public sealed record DashboardSnapshot(
+    IReadOnlyList<UsageSnapshot> Providers,
+    DateTimeOffset RefreshedAt);

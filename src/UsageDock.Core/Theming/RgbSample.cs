@@ -1,0 +1,3 @@
+namespace UsageDock.Core.Theming;
+
+public readonly record struct RgbSample(byte Red, byte Green, byte Blue);

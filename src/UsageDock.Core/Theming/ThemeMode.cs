@@ -1,0 +1,7 @@
+namespace UsageDock.Core.Theming;
+
+public enum PanelTheme
+{
+    Light,
+    Dark
+}

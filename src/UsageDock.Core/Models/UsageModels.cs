@@ -26,7 +26,7 @@ public sealed record UsageWindow(
 public sealed record UsageSnapshot(
     string ProviderId,
     string DisplayName,
-    string Plan,
+    string? Plan,
     ProviderState State,
     IReadOnlyList<UsageWindow> Windows,
     DateTimeOffset UpdatedAt,

@@ -137,8 +137,7 @@ public sealed class KimiUsageProvider : IUsageProvider
             return;
         }
 
-        DateTimeOffset? resetsAt;
-        resetsAt = detail.TryGetProperty("resetTime", out var reset) &&
+        DateTimeOffset? resetsAt = detail.TryGetProperty("resetTime", out var reset) &&
             DateTimeOffset.TryParse(reset.GetString(), out var parsed)
                 ? parsed
                 : null;
